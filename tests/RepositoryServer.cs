@@ -8,11 +8,21 @@ using Xunit;
 
 namespace EvvaLin.RepositoryAccess.Tests
 {
-    public class TestEntity
+    public class TestEntity : ICacheableEntity<TestEntity>
     {
         public string Id { get; set; }
 
         public string Name { get; set; }
+
+        public TestEntity Copy(TestEntity src)
+        {
+            return new TestEntity { Id = RepositoryAccessHelper.StringCopy(src.Id), Name = RepositoryAccessHelper.StringCopy(src.Name) };
+        }
+
+        public string GetId(TestEntity entity)
+        {
+            return entity.Id;
+        }
     }
 
     // Starts the stand-in repositories server for the tests, on the port of REPOSITORY_SERVER_PORT, and stops it after them.
@@ -24,13 +34,10 @@ namespace EvvaLin.RepositoryAccess.Tests
         public RepositoryServer()
         {
             var port = Environment.GetEnvironmentVariable("REPOSITORY_SERVER_PORT") ?? "3000";
-            var start = new ProcessStartInfo("npm", "start")
+            _server = Process.Start(new ProcessStartInfo("npm", "start")
             {
-                WorkingDirectory = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/repository-server"),
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            };
-            _server = Process.Start(start);
+                WorkingDirectory = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/repository-server")
+            });
             Client = new AutomateHttpClient($"http://127.0.0.1:{port}/");
 
             for (var tries = 0; ; tries++)
