@@ -161,5 +161,16 @@ namespace EvvaLin.RepositoryAccess.Tests
 
             Assert.Equal("first", CachedName("copy-1"));
         }
+
+        [Fact]
+        public async Task RefreshCacheTakesTheServersChanges()
+        {
+            await Add("refresh-1");
+            await _server.UpdateAsync(new TestEntity { Id = "refresh-1", Name = "changed" }, new RepositoryUpdateOptions());
+
+            _repoAccess.RefreshCache();
+
+            Assert.Equal("changed", CachedName("refresh-1"));
+        }
     }
 }

@@ -45,6 +45,8 @@ namespace EvvaLin.RepositoryAccess
 
         private readonly Timer _cacheRefreshTimer = new Timer();
 
+        private const int RefreshPageSize = 50;
+
         #endregion
 
         //Constructor
@@ -85,6 +87,14 @@ namespace EvvaLin.RepositoryAccess
 
             var state = new CacheStateChange(typeof(TEntity), new List<string> { id });
             OnEntitiesRemovedFromCache?.Invoke(state);
+        }
+
+        private void RefreshCachePaged<TEntity>()
+        {
+            var ids = ((IEntityCache<TEntity>)_caches[typeof(TEntity)]).GetEntityIds();
+
+            foreach (var page in ids.Chunk(RefreshPageSize))
+                GetByIdsAsync<TEntity>(page.ToList(), new RepositoryQueryOptions()).Wait();
         }
 
         #endregion
@@ -174,6 +184,7 @@ namespace EvvaLin.RepositoryAccess
         public void RegisterCache<TEntity>(IEntityCache<TEntity> cache)
         {
             _caches[typeof(TEntity)] = cache;
+            _cacheRefreshTimer.Enabled = true;
         }
 
         public bool UnregisterCache(Type entityType)
