@@ -85,8 +85,7 @@ namespace EvvaLin.RepositoryAccess
             if (!((IEntityCache<TEntity>)cache).RemoveEntity(id))
                 return;
 
-            var state = new CacheStateChange(typeof(TEntity), new List<string> { id });
-            OnEntitiesRemovedFromCache?.Invoke(state);
+            OnEntitiesRemovedFromCache?.Invoke(new CacheStateChange(typeof(TEntity), new List<string> { id }));
         }
 
         private void RefreshCachePaged<TEntity>()
